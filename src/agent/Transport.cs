@@ -7,6 +7,9 @@ using Org.BouncyCastle.Tls.Crypto.Impl.BC;
 
 namespace Normezo.Viewer.Host
 {
+    /// <summary>Prioritas antrean Sender; nilainya adalah indeks antrean.</summary>
+    internal enum Prio { High, Normal, Low }
+
     /// <summary>Antrean tulis berprioritas: satu thread menulis frame dari antrean berprioritas
     /// tertinggi yang berisi; ukuran antrean prioritas rendah dibatasi.</summary>
     internal sealed class Sender

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 
 namespace Normezo.Viewer.Host {
+    internal enum RunMode { StatusWindow, Service, SessionHelper, Install, Configure, Uninstall, SetPassword }
+
     internal sealed class Options {
         public string Server;
         public string ServerFingerprint;
