@@ -48,7 +48,7 @@ namespace Normezo.Viewer.Host.Service
             lblId = L("-", 68, 20f, FontStyle.Bold, Color.FromArgb(20, 90, 200));
             Label cap2 = L("Password", 120, 9f, FontStyle.Regular, Color.Gray);
             Label capPw = L("Ditetapkan oleh administrator", 138, 11f, FontStyle.Regular, Color.FromArgb(30, 30, 30));
-            lblStatus = new Label { Location = new Point(16, 172), Size = new Size(368, 52), ForeColor = Color.DimGray };
+            lblStatus = new Label { Location = new Point(16, 172), Size = new Size(368, 52), ForeColor = Color.DimGray, UseMnemonic = false };
             lblSession = new Label
             {
                 Location = new Point(16, 226), Size = new Size(368, 22),
