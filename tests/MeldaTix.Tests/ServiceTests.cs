@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+using System.Web.Script.Serialization;
+using Normezo.Viewer.Host.Service;
+using NormezoServer;
+using Xunit;
+
+namespace Normezo.Viewer.Host.Tests {
+    // The service (job 8) against the stand-in server.
+    public class ServiceTests : TestDirs {
+        readonly StubServer server;
+        ServiceCore core;
+
+        public ServiceTests() {
+            server = new StubServer(0, Path.Combine(Root, "server.pem"));
+            server.Start();
+        }
+
+        public override void Dispose() {
+            core?.Stop();
+            base.Dispose();
+        }
+
+        AgentConfig Configure(string fingerprint) {
+            var cfg = AgentConfig.Load(AgentConfig.MachinePath, true);
+            cfg.Server = "127.0.0.1:" + server.Port;
+            cfg.ServerFingerprint = fingerprint;
+            cfg.SetUnattendedPassword("rahasia123");
+            cfg.Save();
+            return cfg;
+        }
+
+        Dictionary<string, object> StartServiceUntil(Func<Dictionary<string, object>, bool> done) {
+            GC.KeepAlive(ServicePipe.Server);
+            core = new ServiceCore(false);
+            core.Start();
+            for (int i = 0; i < 200; i++, Thread.Sleep(100)) {
+                try {
+                    var status = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(ServiceNames.StatusPath));
+                    if (done(status)) return status;
+                } catch (IOException) { }
+            }
+            throw new TimeoutException("status.json: " + File.ReadAllText(ServiceNames.StatusPath));
+        }
+
+        [Fact]
+        public void Service_registers_pins_the_fingerprint_and_answers_unavailable_without_a_helper() {
+            Configure(null);
+            var status = StartServiceUntil(s => Wire.Bool(s, "online"));
+            Assert.True(Wire.Bool(status, "configured"));
+            string id = Wire.Str(status, "id");
+            Assert.Matches("^[1-9][0-9]{8}$", id);
+            Assert.Equal(server.Fingerprint, AgentConfig.LoadMachine().ServerFingerprint);
+
+            // No helper can connect here (its launch is Windows-only).
+            Assert.Equal("Ditolak oleh agen: unavailable", NormezoServer.Viewer.Ask("127.0.0.1:" + server.Port, id, "tester"));
+        }
+
+        [Fact]
+        public void A_server_with_another_certificate_than_the_pinned_one_is_refused() {
+            var cfg = Configure(new string('A', 64));
+            TcpClient client;
+            string seen;
+            var ex = Assert.Throws<ServerFingerprintMismatchException>(
+                () => TlsLink.Connect(cfg.Server, cfg.EffectiveFingerprint, 5000, out client, out seen));
+            Assert.Equal(server.Fingerprint, ex.Seen);
+
+            var status = StartServiceUntil(s => Wire.Str(s, "status", "").StartsWith("PERINGATAN"));
+            Assert.False(Wire.Bool(status, "online"));
+            Assert.Equal(new string('A', 64), AgentConfig.LoadMachine().ServerFingerprint);
+        }
+    }
+}
