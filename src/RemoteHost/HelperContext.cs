@@ -15,7 +15,7 @@ namespace Normezo.Viewer.Host.Service
     internal sealed class HelperContext : ApplicationContext
     {
         private readonly bool dryInput;
-        private readonly SynchronizationContext ui = new WindowsFormsSynchronizationContext();
+        private readonly Control ui = new Control();   // marshals the exit to the helper's UI thread
         private readonly NamedPipeClientStream pipe =
             new NamedPipeClientStream(".", ServiceNames.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         private readonly object writeLock = new object();
@@ -24,6 +24,7 @@ namespace Normezo.Viewer.Host.Service
         public HelperContext(bool dryInput)
         {
             this.dryInput = dryInput;
+            ui.CreateControl();
             new Thread(PipeLoop) { IsBackground = true, Name = "ServicePipe" }.Start();
         }
 
@@ -40,12 +41,13 @@ namespace Normezo.Viewer.Host.Service
                 {
                     var cmd = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line);
                     if (Wire.Str(cmd, "cmd") != "session") continue;
-                    Log.Info("Permintaan sesi dari " + Wire.Str(cmd, "from", "?"));
+                    var session = new RemoteSession(Wire.Str(cmd, "token"), Wire.Str(cmd, "from", "?"), dryInput, Send);
+                    new Thread(session.Run) { IsBackground = true, Name = "RemoteSession" }.Start();
                 }
                 Log.Info("Pipe service ditutup");
             }
             catch (Exception ex) { Log.Warn("Pipe service: " + ex.Message); }
-            ui.Post(delegate { ExitThread(); }, null);
+            ui.BeginInvoke((MethodInvoker)ExitThread);
         }
 
         private void Send(object evt)
@@ -56,7 +58,11 @@ namespace Normezo.Viewer.Host.Service
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing) pipe.Dispose();
+            if (disposing)
+            {
+                pipe.Dispose();
+                ui.Dispose();
+            }
             base.Dispose(disposing);
         }
     }

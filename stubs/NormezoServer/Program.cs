@@ -27,16 +27,15 @@ using Org.BouncyCastle.X509;
 namespace NormezoServer {
     public static class Program {
         const string Usage = "Pemakaian:\n  mono NormezoServer.exe PORT [--cert FILE]                 server di 127.0.0.1:PORT\n" +
-                             "  mono NormezoServer.exe PORT connect ID                    viewer: minta koneksi ke ID";
+                             "  mono NormezoServer.exe PORT connect ID [PASSWORD [PNG]]   viewer: minta koneksi ke ID; dengan password:\n" +
+                             "      simpan layar host ke PNG, kirim gerak mouse, tombol A dan Ctrl+Alt+Del, lalu tutup";
 
         public static int Main(string[] args) {
             int port;
             if (args.Length < 1 || !int.TryParse(args[0], out port)) { Console.Error.WriteLine(Usage); return 2; }
             if (args.Length >= 2 && args[1] == "connect") {
                 if (args.Length < 3) { Console.Error.WriteLine(Usage); return 2; }
-                var answer = Viewer.Ask("127.0.0.1:" + port, args[2], Environment.UserName + "@" + Environment.MachineName);
-                Console.WriteLine(answer);
-                return 0;
+                return Connect("127.0.0.1:" + port, args[2], args.Length > 3 ? args[3] : null, args.Length > 4 ? args[4] : "layar.png");
             }
             string cert = args.Length >= 3 && args[1] == "--cert" ? args[2]
                 : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server.pem");
@@ -45,6 +44,40 @@ namespace NormezoServer {
             Console.WriteLine("Server pengganti Normezo di 127.0.0.1:" + server.Port + ", sidik jari " + server.Fingerprint);
             Thread.Sleep(Timeout.Infinite);
             return 0;
+        }
+
+        // Viewer mode: with a password, one frame is saved, then a mouse move to the middle, the key A
+        // and Ctrl+Alt+Del are sent and the session is closed.
+        static int Connect(string server, string id, string password, string png) {
+            using (var viewer = new ViewerSession(server, id, Environment.UserName + "@" + Environment.MachineName, password)) {
+                if (viewer.Refusal != null) { Console.WriteLine(viewer.Refusal); return 1; }
+                byte type;
+                byte[] payload;
+                while ((type = viewer.Next(20000, out payload)) != 0) {
+                    if (type == Msg.AuthFailed) { Console.WriteLine("Host menolak: " + Wire.Str(Wire.ParseJson(payload), "message")); return 1; }
+                    if (type == Msg.ScreenInfo || type == Msg.SessionStatus) Console.WriteLine("Host: " + System.Text.Encoding.UTF8.GetString(payload));
+                    if (type != Msg.Frame) continue;
+                    uint frameId;
+                    var tiles = viewer.Apply(payload, out frameId);
+                    Console.WriteLine("Frame " + frameId + ": " + tiles.Count + " tile JPEG");
+                    var w = new BeWriter();
+                    w.U32(frameId);
+                    viewer.Send(Msg.Ack, w.ToArray());
+                    viewer.Canvas.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                    Console.WriteLine("Layar host disimpan di " + png);
+                    w = new BeWriter();
+                    w.U8(0); w.U8(0); w.U16(viewer.Canvas.Width / 2); w.U16(viewer.Canvas.Height / 2); w.U16(0);
+                    viewer.Send(Msg.Mouse, w.ToArray());
+                    viewer.Send(Msg.Key, new byte[] { 0, 0x41, 0 });
+                    viewer.Send(Msg.Key, new byte[] { 0, 0x41, 1 });
+                    viewer.Send(Msg.CtrlAltDel, new byte[0]);
+                    viewer.Send(Msg.Close, new byte[0]);
+                    Console.WriteLine("Mouse ke tengah, tombol A dan Ctrl+Alt+Del dikirim; sesi ditutup");
+                    return 0;
+                }
+                Console.WriteLine("Host tidak mengirim layar");
+                return 1;
+            }
         }
     }
 

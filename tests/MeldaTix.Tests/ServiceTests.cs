@@ -56,7 +56,8 @@ namespace Normezo.Viewer.Host.Tests {
             Assert.Equal(server.Fingerprint, AgentConfig.LoadMachine().ServerFingerprint);
 
             // No helper can connect here (its launch is Windows-only).
-            Assert.Equal("Ditolak oleh agen: unavailable", NormezoServer.Viewer.Ask("127.0.0.1:" + server.Port, id, "tester"));
+            using (var viewer = new ViewerSession("127.0.0.1:" + server.Port, id, "tester", null))
+                Assert.Equal("Ditolak oleh agen: unavailable", viewer.Refusal);
         }
 
         [Fact]

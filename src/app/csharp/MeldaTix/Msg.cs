@@ -24,7 +24,7 @@ namespace Normezo.Viewer.Host {
         public const byte SelectMonitor = 40; // {index}
         public const byte Quality = 41;      // {quality, fps}
         public const byte Mouse = 42;        // U8 kind, U8 button, U16 x, U16 y, I16 wheel
-        public const byte Key = 43;          // U16 virtual key, U8 down
+        public const byte Key = 43;          // U16 virtual key, U8 flags (1 released, 2 extended)
         public const byte CtrlAltDel = 44;
         public const byte Close = 45;
         public const byte Sealed = 96;
