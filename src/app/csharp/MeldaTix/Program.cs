@@ -28,7 +28,7 @@ Opsi:
   --purge                   dengan --uninstall-service: hapus juga konfigurasi dan log
   --headless                tanpa kotak pesan; hasil hanya di konsol dan setup.log
   --dry-input               input dari viewer hanya dicatat di log, tidak dijalankan
-  --log PATH                tulis log mode ini ke PATH
+  --log PATH                log perintah setup atau service ke PATH (bukan setup.log/service.log)
   --config PATH, --id-file PATH, --status-file PATH, --embedded, --parent-pid PID
                             diterima demi kecocokan dengan Normezo Remote; tidak dipakai mode di atas
   -h, --help, /?            tampilkan bantuan ini";
