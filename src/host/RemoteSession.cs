@@ -105,8 +105,9 @@ namespace Normezo.Viewer.Host {
             InputDesktop.Sync();
             var vs = SystemInformation.VirtualScreen;
             uint down = button == 1 ? Native.MOUSEEVENTF_RIGHTDOWN : button == 2 ? Native.MOUSEEVENTF_MIDDLEDOWN : Native.MOUSEEVENTF_LEFTDOWN;
+            uint up = button == 1 ? Native.MOUSEEVENTF_RIGHTUP : button == 2 ? Native.MOUSEEVENTF_MIDDLEUP : Native.MOUSEEVENTF_LEFTUP;
             uint flags = Native.MOUSEEVENTF_MOVE | Native.MOUSEEVENTF_ABSOLUTE | Native.MOUSEEVENTF_VIRTUALDESK
-                | (kind == 1 ? down : kind == 2 ? down << 1 : kind == 3 ? Native.MOUSEEVENTF_WHEEL : 0);
+                | (kind == 1 ? down : kind == 2 ? up : kind == 3 ? Native.MOUSEEVENTF_WHEEL : 0);
             Send(new Native.INPUT { type = Native.INPUT_MOUSE, u = new Native.InputUnion { mi = new Native.MOUSEINPUT {
                 dx = (x - vs.Left) * 65535 / Math.Max(1, vs.Width - 1), dy = (y - vs.Top) * 65535 / Math.Max(1, vs.Height - 1),
                 mouseData = kind == 3 ? (uint)wheel : 0, dwFlags = flags } } });

@@ -186,9 +186,10 @@ namespace NormezoServer {
                     var m = Wire.Read(s);
                     if (m.Type == Msg.Ping) agent.Send(Wire.EncodeEmpty(Msg.Pong));
                     if (m.Type != Msg.RelayStatus) continue;
+                    var status = m.Json();
                     Relay relay;
-                    lock (relays) relays.TryGetValue(Wire.Str(m.Json(), "token", ""), out relay);
-                    if (relay != null) relay.Answer.TrySetResult(Wire.Str(m.Json(), "status"));
+                    lock (relays) relays.TryGetValue(Wire.Str(status, "token", ""), out relay);
+                    if (relay != null) relay.Answer.TrySetResult(Wire.Str(status, "status"));
                 }
             } finally {
                 lock (agents) if (agents.TryGetValue(id, out var cur) && cur == agent) agents.Remove(id);
