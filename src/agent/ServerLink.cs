@@ -80,7 +80,10 @@ namespace Normezo.Viewer.Host
                 if (string.IsNullOrEmpty(cfg.EffectiveFingerprint))
                 {
                     cfg.ServerFingerprint = seen;
-                    cfg.Save();
+                    // Hanya sidik jari yang ditambahkan ke berkas terkini: password bisa saja
+                    // sudah diganti (--set-password) sejak service mulai.
+                    var saved = AgentConfig.LoadMachine();
+                    if (saved.Server == cfg.Server) { saved.ServerFingerprint = seen; saved.Save(); }
                     Log.Info("Sidik jari server disimpan (koneksi pertama): " + seen);
                 }
             }

@@ -35,8 +35,10 @@ namespace Normezo.Viewer.Host.Tests {
 
         Dictionary<string, object> StartServiceUntil(Func<Dictionary<string, object>, bool> done) {
             GC.KeepAlive(ServicePipe.Server);
-            core = new ServiceCore(false);
-            core.Start();
+            if (core == null) {
+                core = new ServiceCore(false);
+                core.Start();
+            }
             for (int i = 0; i < 200; i++, Thread.Sleep(100)) {
                 try {
                     var status = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(ServiceNames.StatusPath));
@@ -58,6 +60,25 @@ namespace Normezo.Viewer.Host.Tests {
             // No helper can connect here (its launch is Windows-only).
             using (var viewer = new ViewerSession("127.0.0.1:" + server.Port, id, "tester", null))
                 Assert.Equal("Ditolak oleh agen: unavailable", viewer.Refusal);
+        }
+
+        [Fact]
+        public void A_password_set_while_the_server_was_down_survives_the_first_connection() {
+            var probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var cfg = Configure(null);
+            cfg.Server = "127.0.0.1:" + port;
+            cfg.Save();
+            StartServiceUntil(s => Wire.Str(s, "status", "").StartsWith("Offline"));
+            ServiceSetup.SetPassword("rahasia456", _ => { });
+            string key = AgentConfig.LoadMachine().PasswordKey;
+
+            new StubServer(port, Path.Combine(Root, "server.pem")).Start();
+            StartServiceUntil(s => Wire.Bool(s, "online"));
+            Assert.Equal(key, AgentConfig.LoadMachine().PasswordKey);
+            Assert.Equal(server.Fingerprint, AgentConfig.LoadMachine().ServerFingerprint);
         }
 
         [Fact]
