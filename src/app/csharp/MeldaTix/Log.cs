@@ -29,7 +29,7 @@ namespace Normezo.Viewer.Host {
             lock (sync) {
                 if (console) (level == "ERROR" ? Console.Error : Console.Out).WriteLine(line);
                 if (path == null) return;
-                try { File.AppendAllText(path, line + Environment.NewLine, new UTF8Encoding(false)); } catch (IOException) { }
+                try { File.AppendAllText(path, line + Environment.NewLine, new UTF8Encoding(false)); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
         }
     }
