@@ -39,9 +39,11 @@ namespace Normezo.Viewer.Host.Tests {
             Assert.Equal(1, Run("--set-password 1234567 --headless --log \"" + log + "\"", out output, out error));
             Assert.Contains(" ERROR Password minimal 8 karakter", File.ReadAllText(log));
 
-            // A log path that cannot be written (here a folder) leaves the console and the exit code.
+            // A log path that cannot be written (a folder, then a path under a file) leaves the console and the exit code.
             Assert.Equal(1, Run("--set-password 1234567 --headless --log \"" + Root + "\"", out output, out error));
             Assert.Contains(" ERROR Password minimal 8 karakter", error);
+            Assert.DoesNotContain("Unhandled", error);
+            Assert.Equal(1, Run("--set-password 1234567 --headless --log \"" + Path.Combine(log, "setup.log") + "\"", out output, out error));
             Assert.DoesNotContain("Unhandled", error);
         }
     }

@@ -16,7 +16,8 @@ namespace Normezo.Viewer.Host {
                 path = file;
                 console = echoToConsole;
                 var dir = Path.GetDirectoryName(Path.GetFullPath(file));
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+                if (!string.IsNullOrEmpty(dir))
+                    try { Directory.CreateDirectory(dir); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
         }
 
