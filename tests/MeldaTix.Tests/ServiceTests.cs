@@ -43,7 +43,7 @@ namespace Normezo.Viewer.Host.Tests {
                 try {
                     var status = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(ServiceNames.StatusPath));
                     if (done(status)) return status;
-                } catch (IOException) { }
+                } catch (Exception) { }   // read while the service rewrites it
             }
             throw new TimeoutException("status.json: " + File.ReadAllText(ServiceNames.StatusPath));
         }
