@@ -83,8 +83,12 @@ namespace Normezo.Viewer.Host
                     // Hanya sidik jari yang ditambahkan ke berkas terkini: password bisa saja
                     // sudah diganti (--set-password) sejak service mulai.
                     var saved = AgentConfig.LoadMachine();
-                    if (saved.Server == cfg.Server) { saved.ServerFingerprint = seen; saved.Save(); }
-                    Log.Info("Sidik jari server disimpan (koneksi pertama): " + seen);
+                    if (saved.Server == cfg.Server)
+                    {
+                        saved.ServerFingerprint = seen;
+                        saved.Save();
+                        Log.Info("Sidik jari server disimpan (koneksi pertama): " + seen);
+                    }
                 }
             }
             catch (ServerFingerprintMismatchException mismatch)
