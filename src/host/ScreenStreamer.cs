@@ -151,7 +151,7 @@ namespace Normezo.Viewer.Host {
             var sinfo = new Dictionary<string, object> {
                 { "monitors", mons }, { "current", idx }, { "width", b.Width }, { "height", b.Height }
             };
-            sender.Enqueue(Wire.EncodeJson(35, sinfo), Prio.Normal);
+            sender.Enqueue(Wire.EncodeJson(Msg.ScreenInfo, sinfo), Prio.Normal);
         }
 
         bool Capture(Rectangle b, out string error) {
@@ -259,7 +259,7 @@ namespace Normezo.Viewer.Host {
                 w2.U32(id); w2.U16(w); w2.U16(h); w2.U16(rects.Count);
                 byte[] payload = body.ToArray();
                 w2.Bytes(payload, 0, payload.Length);
-                return Wire.Encode(37, w2.ToArray());
+                return Wire.Encode(Msg.Frame, w2.ToArray());
             } finally {
                 cur.UnlockBits(data);
             }

@@ -61,15 +61,15 @@ namespace Normezo.Viewer.Host {
         public byte[] Seal(byte type, byte[] payload) {
             var body = new byte[1 + payload.Length]; body[0] = type;
             Buffer.BlockCopy(payload, 0, body, 1, payload.Length);
-            lock (sendLock) return Wire.Encode(96, Aead(enc, true, sendKey, sendCounter++, body));
+            lock (sendLock) return Wire.Encode(Msg.Sealed, Aead(enc, true, sendKey, sendCounter++, body));
         }
         public byte[] SealFrame(byte[] frame) {
             var body = new byte[frame.Length - 4];
             Buffer.BlockCopy(frame, 4, body, 0, body.Length);
-            lock (sendLock) return Wire.Encode(96, Aead(enc, true, sendKey, sendCounter++, body));
+            lock (sendLock) return Wire.Encode(Msg.Sealed, Aead(enc, true, sendKey, sendCounter++, body));
         }
         public Message Open(Message m) {
-            if (m.Type != 96) throw new InvalidDataException("pesan tidak terenkripsi ditolak (0x" + m.Type.ToString("X2") + ")");
+            if (m.Type != Msg.Sealed) throw new InvalidDataException("pesan tidak terenkripsi ditolak (0x" + m.Type.ToString("X2") + ")");
             byte[] body;
             lock (recvLock) body = Aead(dec, false, recvKey, recvCounter++, m.Payload);
             if (body.Length < 1) throw new InvalidDataException("pesan terenkripsi kosong");
