@@ -32,7 +32,7 @@ namespace Normezo.Viewer.Host.Service
         {
             try
             {
-                using (var sc = new ServiceController("MeldaTix"))
+                using (var sc = new ServiceController(ServiceNames.ServiceName))
                 {
                     var _ = sc.Status;
                     return true;
@@ -54,7 +54,7 @@ namespace Normezo.Viewer.Host.Service
                 return;
             }
             string id;
-            using (var sc = new ServiceController("MeldaTix"))
+            using (var sc = new ServiceController(ServiceNames.ServiceName))
             {
                 if (sc.Status != ServiceControllerStatus.Stopped)
                 {
@@ -146,17 +146,17 @@ namespace Normezo.Viewer.Host.Service
             string binPath = "\"" + InstalledExe + "\" --service" + (opt.DryInput ? " --dry-input" : "");
             if (IsInstalled())
             {
-                Sc("config", "MeldaTix", "binPath=", binPath, "start=", "auto");
+                Sc("config", ServiceNames.ServiceName, "binPath=", binPath, "start=", "auto");
             }
             else
             {
-                Sc("create", "MeldaTix", "binPath=", binPath, "start=", "auto", "DisplayName=", "MeldaTix");
+                Sc("create", ServiceNames.ServiceName, "binPath=", binPath, "start=", "auto", "DisplayName=", ServiceNames.DisplayName);
             }
-            Sc("description", "MeldaTix", "Akses remote kapan saja untuk Normezo Remote (bagian dari Normezo Family)");
+            Sc("description", ServiceNames.ServiceName, "Akses remote kapan saja untuk Normezo Remote (bagian dari Normezo Family)");
             // Restart automatically after crashes (reset after a day).
-            Sc("failure", "MeldaTix", "reset=", "86400", "actions=", "restart/5000/restart/5000/restart/30000");
+            Sc("failure", ServiceNames.ServiceName, "reset=", "86400", "actions=", "restart/5000/restart/5000/restart/30000");
 
-            using (var sc = new ServiceController("MeldaTix"))
+            using (var sc = new ServiceController(ServiceNames.ServiceName))
             {
                 sc.Start();
                 sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
@@ -177,7 +177,7 @@ namespace Normezo.Viewer.Host.Service
             if (IsInstalled())
             {
                 StopService(say);
-                Sc("delete", "MeldaTix");
+                Sc("delete", ServiceNames.ServiceName);
                 say("Service dihapus");
             }
             else say("Service tidak terpasang");
@@ -265,7 +265,7 @@ namespace Normezo.Viewer.Host.Service
             {
                 return;
             }
-            using (var sc = new ServiceController("MeldaTix"))
+            using (var sc = new ServiceController(ServiceNames.ServiceName))
             {
                 if (sc.Status == ServiceControllerStatus.Stopped)
                 {
