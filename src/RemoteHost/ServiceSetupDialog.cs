@@ -57,7 +57,7 @@ namespace Normezo.Viewer.Host.Service
 
             var ok = new Button { Text = "Simpan", Location = new Point(224, y), Size = new Size(88, 28) };
             var cancel = new Button { Text = "Batal", Location = new Point(316, y), Size = new Size(88, 28), DialogResult = DialogResult.Cancel };
-            ok.Click += delegate(object s, EventArgs e) { Validate2(); };
+            ok.Click += delegate(object s, EventArgs e) { ValidateInput(); };
             Controls.AddRange(new Control[] { lblError, ok, cancel });
             if (!advanced)
             {
@@ -75,7 +75,7 @@ namespace Normezo.Viewer.Host.Service
         public string Fingerprint { get { return txtFingerprint.Text.Trim(); } }
         public string Password { get { return txtPw1.Text; } }
 
-        private void Validate2()
+        private void ValidateInput()
         {
             string problem = null;
             if (Server.Length == 0)

@@ -23,7 +23,7 @@ namespace Normezo.Viewer.Host.Service
 
         public ServiceStatusForm()
         {
-            Label L(string text, int y, float size, FontStyle style, Color color)
+            Label NewLabel(string text, int y, float size, FontStyle style, Color color)
             {
                 return new Label
                 {
@@ -43,11 +43,11 @@ namespace Normezo.Viewer.Host.Service
             BackColor = Color.White;
             ClientSize = new Size(400, 330);
 
-            lblTitle = L("Akses tanpa pengawasan", 14, 11f, FontStyle.Bold, Color.FromArgb(30, 30, 30));
-            Label cap1 = L("ID komputer ini", 50, 9f, FontStyle.Regular, Color.Gray);
-            lblId = L("-", 68, 20f, FontStyle.Bold, Color.FromArgb(20, 90, 200));
-            Label cap2 = L("Password", 120, 9f, FontStyle.Regular, Color.Gray);
-            Label capPw = L("Ditetapkan oleh administrator", 138, 11f, FontStyle.Regular, Color.FromArgb(30, 30, 30));
+            lblTitle = NewLabel("Akses tanpa pengawasan", 14, 11f, FontStyle.Bold, Color.FromArgb(30, 30, 30));
+            Label capId = NewLabel("ID komputer ini", 50, 9f, FontStyle.Regular, Color.Gray);
+            lblId = NewLabel("-", 68, 20f, FontStyle.Bold, Color.FromArgb(20, 90, 200));
+            Label capPassword = NewLabel("Password", 120, 9f, FontStyle.Regular, Color.Gray);
+            Label lblPassword = NewLabel("Ditetapkan oleh administrator", 138, 11f, FontStyle.Regular, Color.FromArgb(30, 30, 30));
             lblStatus = new Label { Location = new Point(16, 172), Size = new Size(368, 52), ForeColor = Color.DimGray, UseMnemonic = false };
             lblSession = new Label
             {
@@ -56,9 +56,9 @@ namespace Normezo.Viewer.Host.Service
             };
             btnSetup = new Button { Text = "Atur server && password...", Location = new Point(16, 256), Size = new Size(200, 30) };
             btnSetup.Click += delegate { OpenSetup(); };
-            Label built = L("Normezo Remote · bagian dari Normezo Family", 304, 8f, FontStyle.Regular, Color.Silver);
+            Label built = NewLabel("Normezo Remote · bagian dari Normezo Family", 304, 8f, FontStyle.Regular, Color.Silver);
 
-            Controls.AddRange(new Control[] { lblTitle, cap1, lblId, cap2, capPw, lblStatus, lblSession, btnSetup, built });
+            Controls.AddRange(new Control[] { lblTitle, capId, lblId, capPassword, lblPassword, lblStatus, lblSession, btnSetup, built });
             ResumeLayout(false);
 
             timer.Tick += delegate { RefreshStatus(); };

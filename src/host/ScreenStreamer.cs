@@ -255,11 +255,11 @@ namespace Normezo.Viewer.Host {
                 }
 
                 uint id; lock (sync) { id = ++frameId; }
-                var w2 = new BeWriter((int)body.Length + 10);
-                w2.U32(id); w2.U16(w); w2.U16(h); w2.U16(rects.Count);
+                var frame = new BeWriter((int)body.Length + 10);
+                frame.U32(id); frame.U16(w); frame.U16(h); frame.U16(rects.Count);
                 byte[] payload = body.ToArray();
-                w2.Bytes(payload, 0, payload.Length);
-                return Wire.Encode(Msg.Frame, w2.ToArray());
+                frame.Bytes(payload, 0, payload.Length);
+                return Wire.Encode(Msg.Frame, frame.ToArray());
             } finally {
                 cur.UnlockBits(data);
             }
