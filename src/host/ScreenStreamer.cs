@@ -33,7 +33,7 @@ namespace Normezo.Viewer.Host {
         volatile int requestedMonitor = -1;
         volatile int quality = 70;
         volatile int maxFps = 20;       // cap content-frame rate on weak hosts
-        nint lastCursor;
+        IntPtr lastCursor;
         int hotX, hotY;
 
         public ScreenStreamer(Sender sender, Action<string, string> status) {
@@ -173,7 +173,7 @@ namespace Normezo.Viewer.Host {
             if (!Native.GetCursorInfo(ref info)) return;
             if ((info.flags & Native.CURSOR_SHOWING) == 0 || info.hCursor == IntPtr.Zero) return;
             // Ambil hotspot hanya saat kursor berubah.
-            if ((IntPtr)info.hCursor != lastCursor) {
+            if (info.hCursor != lastCursor) {
                 hotX = hotY = 0;
                 Native.ICONINFO ii;
                 if (Native.GetIconInfo(info.hCursor, out ii)) {
